@@ -242,6 +242,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
             ContentBrowserCtrl.FloatOrDockButton.IsEnabled = false;
             ContentBrowserCtrl.FloatOrDockButton.Visibility = Visibility.Collapsed;
         }
+        InitCommandBindings();
 
         IntPtr o = InteropWindow.Handle;
         Module1.ShowWindow((HWND__*)o.ToPointer(), 5);
@@ -546,7 +547,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
                 string className = new string(Module1.ajn(classNamePtr), 0, Module1.ajs(classNamePtr));
                 MenuItem menuItem = new MenuItem();
                 RoutedUICommand cmd = new RoutedUICommand(className, className, typeof(ObjectFactoryCommands));
-                CommandBinding cmdBinding = new CommandBinding(cmd, ExecuteMenuCommand, CanExecuteMenuCommand);
+                CommandBinding cmdBinding = new CommandBinding(cmd, ExecuteMenuCommand, CanExecuteNewObjectCommand);
                 ContentBrowserCtrl.AssetView.CommandBindings.Add(cmdBinding);
 
                 menuItem.Header = (text + className);
