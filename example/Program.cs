@@ -10,6 +10,7 @@ internal static unsafe class Program {
 
     [STAThread]
     private static void Main() {
+        Application application = new Application();
         Module1.ClassRecord texture = Module1.AddClass("Texture2D", "Textures", 0xC04040);
         Module1.ClassRecord material = Module1.AddClass("Material", "Materials", 0x40C040);
         Module1.ClassRecord sound = Module1.AddClass("SoundCue", "Sounds", 0x4040C0);
@@ -52,6 +53,6 @@ internal static unsafe class Program {
             timer.Stop();
             browser.Dispose();
         };
-        new Application().Run(window);
+        application.Run(window);
     }
 }

@@ -273,8 +273,13 @@ internal static unsafe class Module1 {
         OutTags = TagsOfAsset(InFullName).Where(t => InOptions == ETagQueryOptions.Type.AllTags || !IsSystemTag(t)).ToList();
     }
 
+    /// <summary>A tag needs a value: a name, or what follows a system tag's type.</summary>
+    private static bool HasValue(string InTag) {
+        return InTag.Substring(InTag.IndexOf(']') + 1).Length > 0;
+    }
+
     public static bool abe(FGameAssetDatabase* InDatabase, string InTag) {
-        return !IsReadOnly(InDatabase) && InTag.Length > 0 && Tags.Add(InTag);
+        return !IsReadOnly(InDatabase) && HasValue(InTag) && Tags.Add(InTag);
     }
 
     public static bool abf(FGameAssetDatabase* InDatabase, string InTag) {
@@ -289,7 +294,7 @@ internal static unsafe class Module1 {
 
     /// <summary>Gives the assets of one tag another tag too; a move then destroys the first tag.</summary>
     public static bool abg(FGameAssetDatabase* InDatabase, string InFromTag, string InToTag, bool bInMove) {
-        if (IsReadOnly(InDatabase) || !Tags.Contains(InFromTag) || InToTag.Length == 0 || InFromTag == InToTag) {
+        if (IsReadOnly(InDatabase) || !Tags.Contains(InFromTag) || !HasValue(InToTag) || InFromTag == InToTag) {
             return false;
         }
         Tags.Add(InToTag);

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -13,7 +14,8 @@ namespace ContentBrowser {
     /// catalogue, and a status bar with the pane buttons.
     /// </summary>
     public class MainControl : UserControl {
-        private readonly ListBox TagsList = new ListBox { Width = 140 };
+        private readonly ListBox TagsList = new ListBox();
+        private readonly TextBox TagNameBox = new TextBox();
         private readonly TextBlock WarningText = new TextBlock { Foreground = Brushes.DarkRed, Margin = new Thickness(8, 0, 8, 0) };
         private readonly TextBlock AssetCountText = new TextBlock { Margin = new Thickness(4, 0, 8, 0) };
         private readonly ProgressBar QueryProgress = new ProgressBar { Width = 120, Maximum = 100, Visibility = Visibility.Collapsed };
@@ -45,10 +47,39 @@ namespace ContentBrowser {
             AddDocked(root, statusBar, Dock.Bottom);
             AddDocked(root, FilterPanel, Dock.Top);
             AddDocked(root, MySourcesPanel, Dock.Left);
-            AddDocked(root, TagsList, Dock.Right);
+            AddDocked(root, MakeTagsPanel(), Dock.Right);
             root.Children.Add(AssetView);
             Content = root;
             InBackend.UpdateTagsCatalogue();
+        }
+
+        /// <summary>
+        /// The tags catalogue, with a name box and the buttons that edit tags and tag the selected assets.
+        /// </summary>
+        private DockPanel MakeTagsPanel() {
+            WrapPanel buttons = new WrapPanel();
+            List<AssetItem> selectedAssets() => AssetView.AssetListView.SelectedItems.Cast<AssetItem>().ToList();
+            AddButton(buttons, "New Tag", () => Backend.CreateTag(TagNameBox.Text));
+            AddButton(buttons, "Rename Tag", () => Backend.CopyTag(TagsList.SelectedItem as string, TagNameBox.Text, true));
+            AddButton(buttons, "Destroy Tag", () => Backend.DestroyTag(TagsList.SelectedItem as string));
+            AddButton(buttons, "Tag Assets", () => Backend.AddTagToAssets(selectedAssets(), TagsList.SelectedItem as string));
+            AddButton(buttons, "Untag Assets", () => Backend.RemoveTagFromAssets(selectedAssets(), TagsList.SelectedItem as string));
+            DockPanel panel = new DockPanel { Width = 170 };
+            AddDocked(panel, TagNameBox, Dock.Top);
+            AddDocked(panel, buttons, Dock.Top);
+            panel.Children.Add(TagsList);
+            return panel;
+        }
+
+        /// <summary>Adds a button whose action, when it succeeds, refreshes the tags catalogue.</summary>
+        internal void AddButton(Panel InPanel, string InText, Func<bool> InAction) {
+            Button button = new Button { Content = InText, Margin = new Thickness(1) };
+            button.Click += (Sender, Args) => {
+                if (InAction()) {
+                    Backend.UpdateTagsCatalogue();
+                }
+            };
+            InPanel.Children.Add(button);
         }
 
         private static void AddDocked(DockPanel InPanel, UIElement InPart, Dock InDock) {

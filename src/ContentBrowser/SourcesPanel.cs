@@ -47,6 +47,10 @@ namespace ContentBrowser {
             }
             collections.Children.Add(new TextBlock { Text = "New Name" });
             collections.Children.Add(CollectionNameBox);
+            WrapPanel buttons = new WrapPanel();
+            InOwner.AddButton(buttons, "New Shared", () => Owner.Backend.CreateCollection(CollectionNameBox.Text, EBrowserCollectionType.SharedCollection));
+            InOwner.AddButton(buttons, "New Private", () => Owner.Backend.CreateCollection(CollectionNameBox.Text, EBrowserCollectionType.UserCollection));
+            collections.Children.Add(buttons);
             SetDock(collections, Dock.Bottom);
             Children.Add(collections);
             Children.Add(tree);
@@ -69,8 +73,13 @@ namespace ContentBrowser {
         }
 
         public void SetSelectedPackages(List<ObjectContainerNode> InNodes) {
-            foreach (ObjectContainerNode node in Owner.MySources.AllNodes()) {
-                node.IsSelected = InNodes.Contains(node);
+            bool bChanged = false;
+            foreach (ObjectContainerNode node in Owner.MySources.AllNodes().Where(n => n.IsSelected != InNodes.Contains(n))) {
+                node.IsSelected = !node.IsSelected;
+                bChanged = true;
+            }
+            if (bChanged) {
+                Owner.Backend.UpdateAssetsInView();
             }
         }
 

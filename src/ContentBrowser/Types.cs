@@ -15,6 +15,12 @@ namespace ContentBrowser {
     /// </summary>
     public interface IContentBrowserBackendInterface {
         void UpdateTagsCatalogue();
+        bool CreateTag(string InTag);
+        bool DestroyTag(string InTag);
+        bool CopyTag(string InCurrentTagName, string InNewTagName, bool bInMove);
+        bool AddTagToAssets(ICollection<AssetItem> InAssets, string TagToAdd);
+        bool RemoveTagFromAssets(ICollection<AssetItem> InAssets, string TagToRemove);
+        bool CreateCollection(string InCollectionName, EBrowserCollectionType InType);
         void UpdateAssetsInView();
         List<string> GetObjectTypeFilterList();
         bool IsAssetAnyOfBrowsableTypes(AssetItem ItemToCheck, ICollection<string> BrowsableTypeNames);
