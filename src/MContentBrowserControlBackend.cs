@@ -241,30 +241,25 @@ internal partial class MContentBrowserControl {
     }
 
     /// <summary>
-    /// The selected root packages and their names in step, for the package commands.
+    /// Whether a package command can run on the selected root packages, gathered with their names in step.
     /// </summary>
-    private unsafe void GetPackagesForCommand(TArray<UPackage> OutPackages, TArray<FName> OutPackageNames) {
-        GetSelectedRootPackages(OutPackages, 0, 1);
-        for (int i = 0; i < OutPackages.Num; ++i) {
-            OutPackageNames.Add(Module1.FindName(Module1.PackageOf(OutPackages.Ptr(i)).PathName));
-        }
-    }
-
     private unsafe void OnCanExecutePackageCommand(object Sender, CanExecuteRoutedEventArgs EvtArgs) {
         using (TArray<UPackage> packages = new TArray<UPackage>())
         using (TArray<FName> names = new TArray<FName>()) {
-            GetPackagesForCommand(packages, names);
+            GetSelectedRootPackages(packages, 0, 1);
+            for (int i = 0; i < packages.Num; ++i) {
+                names.Add(Module1.FindName(Module1.PackageOf(packages.Ptr(i)).PathName));
+            }
             OnCanExecutePackageCommand(Sender, EvtArgs, packages, names);
         }
     }
 
     private unsafe void OnPackageCommand(object Sender, ExecutedRoutedEventArgs EvtArgs) {
         List<string> errors = new List<string>();
-        using (TArray<UPackage> packages = new TArray<UPackage>())
-        using (TArray<FName> names = new TArray<FName>()) {
-            GetPackagesForCommand(packages, names);
+        using (TArray<UPackage> packages = new TArray<UPackage>()) {
+            GetSelectedRootPackages(packages, 0, 1);
             for (int i = 0; i < packages.Num; ++i) {
-                UPackage* package = packages.Ptr(i) != null ? packages.Ptr(i) : Module1.FindPackage(Module1.NameToString(*Module1.aqh(names, i)));
+                UPackage* package = packages.Ptr(i);
                 if (EvtArgs.Command == PackageCommands.FullyLoadPackage) {
                     Module1.LoadPackage(package);
                 } else if (EvtArgs.Command == PackageCommands.UnloadPackage) {
