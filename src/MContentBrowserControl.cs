@@ -566,11 +566,10 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
     /// <param name="CloseEventArgs">The event data.</param>
     public void OnObjectFactoryContextMenuClosed(object Sender, RoutedEventArgs CloseEventArgs) {
         // Walks backwards so that RemoveAt does not shift bindings that are still to be visited.
-        // Every binding whose command is a RoutedCommand is removed, and RoutedUICommand derives
-        // from RoutedCommand, so this also removes the factory bindings added when the menu was
-        // populated.
+        // Only the factory bindings added when the menu was populated are removed; their commands
+        // belong to ObjectFactoryCommands.
         for (int i = ContentBrowserCtrl.AssetView.CommandBindings.Count - 1; i >= 0; --i) {
-            if (ContentBrowserCtrl.AssetView.CommandBindings[i].Command is RoutedCommand) {
+            if (ContentBrowserCtrl.AssetView.CommandBindings[i].Command is RoutedCommand command && command.OwnerType == typeof(ObjectFactoryCommands)) {
                 ContentBrowserCtrl.AssetView.CommandBindings.RemoveAt(i);
             }
         }
@@ -1116,7 +1115,10 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
         // Clear the cached query data
         CachedQueryData.reset(null);
 
-        // Clear any cached query results here
+        // Clear any cached query results here; a gathered query's results become the last query's
+        if (CachedQueryAssetFullNameFNamesFromGAD.IsValid()) {
+            LastQueryAssetFullNameFNamesFromGAD.Reset(CachedQueryAssetFullNameFNamesFromGAD.Release());
+        }
         if (!LastQueryAssetFullNameFNamesFromGAD.IsValid()) {
             FGADAssetFullNameFNames* fullNameFNames = null;
             // The memory is allocated raw and constructed in place. If the constructor throws, the
@@ -1134,6 +1136,9 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
             LastQueryAssetFullNameFNamesFromGAD.Reset(fullNameFNames);
         }
         CachedQueryObjects.Reset(null);
+        if (CachedQueryLoadedAssetFullNames.IsValid()) {
+            LastQueryLoadedAssetFullNames.Reset(CachedQueryLoadedAssetFullNames.Release());
+        }
         if (!LastQueryLoadedAssetFullNames.IsValid()) {
             TArray<FName>* loadedAssetFullNames = null;
             void* loadedAssetFullNamesMemory = Module1.@new(60u);

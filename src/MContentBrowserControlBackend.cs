@@ -176,10 +176,16 @@ internal partial class MContentBrowserControl {
     }
 
     /// <summary>
-    /// The menu of the selected assets: the commands that the engine offers for their objects.
+    /// The menu of the selected assets: the commands that the engine offers for their objects. The bindings
+    /// of the menu that was opened before go first.
     /// </summary>
     public unsafe void PopulateAssetContextMenu(ContextMenu InMenu) {
-        OnObjectFactoryContextMenuClosed(InMenu, null);
+        CommandBindingCollection bindings = ContentBrowserCtrl.AssetView.CommandBindings;
+        for (int i = bindings.Count - 1; i >= 0; --i) {
+            if (bindings[i].Command is RoutedCommand command && command.OwnerType == typeof(MContentBrowserControl)) {
+                bindings.RemoveAt(i);
+            }
+        }
         using (TArray<UObject> objects = GetSelectedAssetObjects())
         using (TArray<FObjectSupportedCommandType> commands = new TArray<FObjectSupportedCommandType>()) {
             Module1.GetObjectCommands(objects, commands);

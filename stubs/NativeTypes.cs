@@ -272,6 +272,13 @@ public sealed unsafe class TSharedPtr<T> : IDisposable where T : unmanaged {
         Reset(copy);
     }
 
+    /// <summary>Hands the object on without deleting it, and holds nothing.</summary>
+    public T* Release() {
+        T* released = Object;
+        Object = null;
+        return released;
+    }
+
     public T Get() {
         return *Object;
     }

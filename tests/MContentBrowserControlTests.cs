@@ -32,6 +32,8 @@ public unsafe class MContentBrowserControlTests {
 
         public List<string> GatheredDatabaseNames() => Module1.NamesToStrings(CachedQueryAssetFullNameFNamesFromGAD.Get().FullNames);
 
+        public List<string> LastQueryNames() => Module1.NamesToStrings(LastQueryLoadedAssetFullNames.Get()).Concat(Module1.NamesToStrings(LastQueryAssetFullNameFNamesFromGAD.Get().FullNames)).ToList();
+
         public (bool, bool, bool, bool, uint) Requests() {
             (bool, bool, bool, bool, uint) requests = (bPackageListUpdateRequested, bPackageListUpdateUIRequested, bAssetViewUpdateUIRequested, bAssetViewSyncRequested, AssetUpdateFlags);
             bPackageListUpdateRequested = bPackageListUpdateUIRequested = bAssetViewUpdateUIRequested = bAssetViewSyncRequested = false;
@@ -128,6 +130,10 @@ public unsafe class MContentBrowserControlTests {
         Assert.True(browser.Gather(new NameSet { "querypkg" }, "Favorites"));
         Assert.Equal(new[] { "Texture2D QueryPkg.Top", "Texture2D QueryPkg.Group.Nested" }, browser.GatheredObjects());
         Assert.Equal(new[] { "Texture2D ColdPkg.Favorite" }, browser.GatheredDatabaseNames());
+
+        // A cleared query keeps its results as the last query's, for the next quick update.
+        browser.AssetQuery_ClearQuery();
+        Assert.Equal(new[] { "Texture2D QueryPkg.Top", "Texture2D QueryPkg.Group.Nested", "Texture2D ColdPkg.Favorite" }, browser.LastQueryNames());
     }
 
     [Fact]
