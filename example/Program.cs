@@ -22,11 +22,11 @@ internal static unsafe class Program {
         Module1.AddObject(rocks, material, "Granite");
         Module1.AddObject(Module1.AddPackage("Diffuse", rocks), texture, "Granite_D");
         Module1.ObjectRecord wind = Module1.AddObject(Module1.AddPackage("Ambient", null, 0, false), sound, "Wind");
-        Module1.abe(Module1.tm, "Outdoor");
-        Module1.aaz(Module1.tm, new List<string> { wind.FullName }, "Outdoor");
-        string favorites = Module1.abt(ESystemTagType.SharedCollection, "Favorites");
-        Module1.abe(Module1.tm, favorites);
-        Module1.aaz(Module1.tm, new List<string> { wind.FullName }, favorites);
+        Module1.CreateTag(Module1.GGameAssetDatabase, "Outdoor");
+        Module1.AddTagToAssets(Module1.GGameAssetDatabase, new List<string> { wind.FullName }, "Outdoor");
+        string favorites = Module1.MakeSystemTag(ESystemTagType.SharedCollection, "Favorites");
+        Module1.CreateTag(Module1.GGameAssetDatabase, favorites);
+        Module1.AddTagToAssets(Module1.GGameAssetDatabase, new List<string> { wind.FullName }, favorites);
 
         Grid client = new Grid();
         Window window = new Window { Title = "Content Browser", Width = 1100, Height = 700, Content = client };

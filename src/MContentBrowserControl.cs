@@ -193,13 +193,13 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
 
         // Restore the last used file paths
         FString* exportPath = (FString*)((nint)Module1.GApp + 164);
-        LastExportPath = new string(Module1.ajn(exportPath), 0, Module1.ajs(exportPath));
+        LastExportPath = new string(Module1.GetStringChars(exportPath), 0, Module1.GetStringLength(exportPath));
         FString* importPath = (FString*)((nint)Module1.GApp + 152);
-        LastImportPath = new string(Module1.ajn(importPath), 0, Module1.ajs(importPath));
+        LastImportPath = new string(Module1.GetStringChars(importPath), 0, Module1.GetStringLength(importPath));
         FString* openPath = (FString*)((nint)Module1.GApp + 176);
-        LastOpenPath = new string(Module1.ajn(openPath), 0, Module1.ajs(openPath));
+        LastOpenPath = new string(Module1.GetStringChars(openPath), 0, Module1.GetStringLength(openPath));
         FString* savePath = (FString*)((nint)Module1.GApp + 188);
-        LastSavePath = new string(Module1.ajn(savePath), 0, Module1.ajs(savePath));
+        LastSavePath = new string(Module1.GetStringChars(savePath), 0, Module1.GetStringLength(savePath));
         // The import filter always starts at 0 and is not restored like the paths.
         LastImportFilter = (int)0;
 
@@ -290,7 +290,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
         List<string> catalogue = new List<string>();
         // System tags stay out of the catalogue unless the ShowSystemTags option is on.
         ETagQueryOptions.Type tagQueryOptions = CBDefs.ShowSystemTags ? ETagQueryOptions.Type.AllTags : ETagQueryOptions.Type.SkipSystemTags;
-        Module1.aax(Module1.tm, out catalogue, tagQueryOptions);
+        Module1.QueryAllTags(Module1.GGameAssetDatabase, out catalogue, tagQueryOptions);
         ContentBrowserCtrl.SetTagsCatalog(catalogue);
     }
 
@@ -315,7 +315,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
     /// Create the specified tag in the game asset engine database.
     /// </summary>
     public virtual unsafe bool CreateTag(string InTag) {
-        if (!Module1.abe(Module1.tm, InTag)) {
+        if (!Module1.CreateTag(Module1.GGameAssetDatabase, InTag)) {
             string t = Utils.Localize("ContentBrowser_Warning_FailedCreateTag");
             ContentBrowserCtrl.PlayWarning(t);
             return false;
@@ -327,7 +327,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
     /// Destroy the specified tag (possible results in the loss of some association(s) w/ assets).
     /// </summary>
     public virtual unsafe bool DestroyTag(string InTag) {
-        if (!Module1.abf(Module1.tm, InTag)) {
+        if (!Module1.DestroyTag(Module1.GGameAssetDatabase, InTag)) {
             string t = Utils.Localize("ContentBrowser_Warning_FailedDestroyTag");
             ContentBrowserCtrl.PlayWarning(t);
             return false;
@@ -339,7 +339,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
     /// Copy one Tag to another Tag (or move it if the boolean bInMove is true).
     /// </summary>
     public virtual unsafe bool CopyTag(string InCurrentTagName, string InNewTagName, bool bInMove) {
-        if (Module1.abg(Module1.tm, InCurrentTagName, InNewTagName, bInMove)) {
+        if (Module1.CopyTag(Module1.GGameAssetDatabase, InCurrentTagName, InNewTagName, bInMove)) {
             return true;
         }
         string t = Utils.Localize("ContentBrowser_Warning_FailedCopyOrRenameTag");
@@ -355,7 +355,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
         // Collections are stored in the database as system tags named from the collection type and
         // name. A shared collection and a user collection with the same name are therefore
         // separate tags.
-        if (Module1.abe(Module1.tm, Module1.abt((EGADCollection.Type.Shared == collectionType) ? ESystemTagType.SharedCollection : ESystemTagType.UserCollection, InCollectionName))) {
+        if (Module1.CreateTag(Module1.GGameAssetDatabase, Module1.MakeSystemTag((EGADCollection.Type.Shared == collectionType) ? ESystemTagType.SharedCollection : ESystemTagType.UserCollection, InCollectionName))) {
             // Both the data refresh and the UI refresh are queued. They run on the next Tick
             // rather than immediately.
             bCollectionListUpdateUIRequested = true;
@@ -374,7 +374,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
         bool t = false;
 
         EGADCollection.Type endType = ((InType == EBrowserCollectionType.UserCollection) ? EGADCollection.Type.User : EGADCollection.Type.Shared);
-        if (Module1.abf(Module1.tm, Module1.abt((EGADCollection.Type.Shared == endType) ? ESystemTagType.SharedCollection : ESystemTagType.UserCollection, InCollectionName))) {
+        if (Module1.DestroyTag(Module1.GGameAssetDatabase, Module1.MakeSystemTag((EGADCollection.Type.Shared == endType) ? ESystemTagType.SharedCollection : ESystemTagType.UserCollection, InCollectionName))) {
             bCollectionListUpdateUIRequested = true;
             bCollectionListUpdateRequested = true;
             t = true;
@@ -391,7 +391,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
     public virtual unsafe bool CopyCollection(string InCurrentCollectionName, EBrowserCollectionType InCurrentType, string InNewCollectionName, EBrowserCollectionType InNewType, bool bInMove) {
         EGADCollection.Type currents = (InCurrentType == EBrowserCollectionType.UserCollection) ? EGADCollection.Type.User : EGADCollection.Type.Shared;
         EGADCollection.Type news = (InNewType == EBrowserCollectionType.UserCollection) ? EGADCollection.Type.User : EGADCollection.Type.Shared;
-        if (Module1.abj(Module1.tm, InCurrentCollectionName, currents, InNewCollectionName, news, bInMove)) {
+        if (Module1.CopyCollection(Module1.GGameAssetDatabase, InCurrentCollectionName, currents, InNewCollectionName, news, bInMove)) {
             bCollectionListUpdateUIRequested = true;
             bCollectionListUpdateRequested = true;
             return true;
@@ -445,7 +445,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
         // The database counts as read-only when both of these fields are zero. AddTagToAssets and
         // RemoveTagFromAssets test the same two fields and proceed only when at least one of them
         // is non-zero.
-        return ((byte)((*(int*)((nint)Module1.tm + 200) == 0 && *(int*)((nint)Module1.tm + 208) == 0) ? 1 : 0) != 0);
+        return ((byte)((*(int*)((nint)Module1.GGameAssetDatabase + 200) == 0 && *(int*)((nint)Module1.GGameAssetDatabase + 208) == 0) ? 1 : 0) != 0);
     }
 
     public virtual bool IsAssetAnyOfBrowsableTypes(string AssetType, bool IsArchetype, ICollection<string> BrowsableTypeNames) {
@@ -479,12 +479,12 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
         bool t = false;
         FGameAssetDatabase* u;
         // When the database is read-only, nothing is sent and the failure warning is shown.
-        if (*(int*)((nint)(u = Module1.tm) + 200) != 0 || *(int*)((nint)u + 208) != 0) {
+        if (*(int*)((nint)(u = Module1.GGameAssetDatabase) + 200) != 0 || *(int*)((nint)u + 208) != 0) {
             List<string> fullNames = new List<string>();
             List<string> tagList = null;
             foreach (var ass in InAssets) {
                 string name = ass.FullName;
-                Module1.abc(u, name, ETagQueryOptions.Type.AllTags, out tagList);
+                Module1.QueryTagsForAsset(u, name, ETagQueryOptions.Type.AllTags, out tagList);
                 // Only assets that lack the tag are passed on. If every asset already has it, an
                 // empty list is still submitted, and a false result from that call also shows the
                 // warning.
@@ -493,7 +493,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
                 }
             }
 
-            t = Module1.aaz(u, fullNames, TagToAdd);
+            t = Module1.AddTagToAssets(u, fullNames, TagToAdd);
             if (t) {
                 return t;
             }
@@ -508,19 +508,19 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
     public virtual unsafe bool RemoveTagFromAssets(ICollection<AssetItem> InAssets, string TagToRemove) {
         bool t = false;
         FGameAssetDatabase* u;
-        if (*(int*)((nint)(u = Module1.tm) + 200) != 0 || *(int*)((nint)u + 208) != 0) {
+        if (*(int*)((nint)(u = Module1.GGameAssetDatabase) + 200) != 0 || *(int*)((nint)u + 208) != 0) {
             List<string> fullNames = new List<string>();
             List<string> tagList = null;
             foreach (var ass in InAssets) {
                 string name = ass.FullName;
-                Module1.abc(u, name, ETagQueryOptions.Type.AllTags, out tagList);
+                Module1.QueryTagsForAsset(u, name, ETagQueryOptions.Type.AllTags, out tagList);
                 // Only assets that currently carry the tag are passed on for removal.
                 if (tagList.Contains(TagToRemove)) {
                     fullNames.Add(name);
                 }
             }
 
-            t = Module1.aba(u, fullNames, TagToRemove);
+            t = Module1.RemoveTagFromAssets(u, fullNames, TagToRemove);
             if (t) {
                 return t;
             }
@@ -542,9 +542,9 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
             ctxMenu.Closed += OnObjectFactoryContextMenuClosed;
 
             TArray<UClass> t = ObjectFactoryClasses.Get();
-            for (int i = 0; i < Module1.apb(t); ++i) {
-                FString* classNamePtr = (FString*)((nint)Module1.auz(*(int*)Module1.apc(t, i), 0u) + 68);
-                string className = new string(Module1.ajn(classNamePtr), 0, Module1.ajs(classNamePtr));
+            for (int i = 0; i < Module1.NumClasses(t); ++i) {
+                FString* classNamePtr = (FString*)((nint)Module1.GetDefaultObject(*(int*)Module1.GetClass(t, i), 0u) + 68);
+                string className = new string(Module1.GetStringChars(classNamePtr), 0, Module1.GetStringLength(classNamePtr));
                 MenuItem menuItem = new MenuItem();
                 RoutedUICommand cmd = new RoutedUICommand(className, className, typeof(ObjectFactoryCommands));
                 CommandBinding cmdBinding = new CommandBinding(cmd, ExecuteMenuCommand, CanExecuteNewObjectCommand);
@@ -586,15 +586,15 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
         // KeyNotFoundException.
         OutMenuItems = new List<object>();
         Dictionary<int, MenuItem> indexToMenuMap = new Dictionary<int, MenuItem>();
-        for (int idx = 0; idx < Module1.asf(InCommands); ++idx) {
-            FObjectSupportedCommandType* command = Module1.bcv(InCommands, idx);
+        for (int idx = 0; idx < Module1.NumCommands(InCommands); ++idx) {
+            FObjectSupportedCommandType* command = Module1.GetCommand(InCommands, idx);
             // An entry whose command id is INDEX_NONE is a separator. Separators always go at the
             // top level and are never put in indexToMenuMap, so no command can use one as its
             // parent.
             if (command->Command != INDEX_NONE) {
                 // MenuItem
                 MenuItem item = new MenuItem();
-                item.Command = new RoutedUICommand(Module1.adi(&command->Name), "CustomObjectCommand", InTypeID);
+                item.Command = new RoutedUICommand(Module1.FStringToString(&command->Name), "CustomObjectCommand", InTypeID);
                 CommandBinding commandBinding = new CommandBinding(item.Command, OnCustomObjectCommand, CanExecuteCustomObjectCommand);
                 InOutCommandBindingList.Add(commandBinding);
                 item.CommandParameter = command->Command;
@@ -641,9 +641,9 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
     /// </summary>
     public virtual unsafe List<string> GetObjectTypeFilterList() {
         List<string> typeNames = new List<string>();
-        for (int i = 0; i < Module1.aqg(BrowsableObjectTypeList.op_MemberSelection()); ++i) {
-            FString* t = Module1.ami(*(int*)Module1.aqh(BrowsableObjectTypeList.Get(), i));
-            string type = new string(Module1.ajn(t), 0, Module1.ajs(t));
+        for (int i = 0; i < Module1.NumNames(BrowsableObjectTypeList.op_MemberSelection()); ++i) {
+            FString* t = Module1.GetNameString(*(int*)Module1.GetName(BrowsableObjectTypeList.Get(), i));
+            string type = new string(Module1.GetStringChars(t), 0, Module1.GetStringLength(t));
             typeNames.Add(type);
         }
         return typeNames;
@@ -654,18 +654,18 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
     /// </summary>
     /// <returns>BitmapSource if unmanaged thumbnail is valid or null if the unmanaged thumbnail is not valid</returns>
     public unsafe BitmapSource CreateBitmapSourceForThumbnail(FObjectThumbnail* InThumbnail) {
-        var bmpData = Module1.ayc(InThumbnail);
-        int width = Module1.akp(InThumbnail);
-        int height = Module1.akq(InThumbnail);
+        var bmpData = Module1.GetThumbnailData(InThumbnail);
+        int width = Module1.GetThumbnailWidth(InThumbnail);
+        int height = Module1.GetThumbnailHeight(InThumbnail);
         // The Bgr32 stride is four bytes per pixel. For example, a width of 64 gives 256 bytes per
         // line.
-        uint dataPerLine = (uint)Module1.akp(InThumbnail) << 2;
+        uint dataPerLine = (uint)Module1.GetThumbnailWidth(InThumbnail) << 2;
         PixelFormat format = PixelFormats.Bgr32;
-        uint totalDataSize = (uint)(Module1.aoa(bmpData));
+        uint totalDataSize = (uint)(Module1.NumBytes(bmpData));
         BitmapSource bitmapSource = null;
         // A thumbnail with no pixel data gives null instead of an empty bitmap.
-        if (Module1.aoa(bmpData) > 0) {
-            IntPtr start = new IntPtr(Module1.bcr(bmpData, 0));
+        if (Module1.NumBytes(bmpData) > 0) {
+            IntPtr start = new IntPtr(Module1.GetByte(bmpData, 0));
             bitmapSource = BitmapSource.Create(width, height, 96, 96, format, null, start, (int)totalDataSize, (int)dataPerLine);
         }
         return bitmapSource;
@@ -680,7 +680,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
         // Creating a WriteableBitmap
         WriteableBitmap writeableBitmap;
         PixelFormat format = PixelFormats.Bgr32;
-        writeableBitmap = new WriteableBitmap(Module1.akp(InThumbnail), Module1.akq(InThumbnail), 96, 96, format, null);
+        writeableBitmap = new WriteableBitmap(Module1.GetThumbnailWidth(InThumbnail), Module1.GetThumbnailHeight(InThumbnail), 96, 96, format, null);
 
         CopyThumbnailToWriteableBitmap(InThumbnail, writeableBitmap);
         return writeableBitmap;
@@ -697,7 +697,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
         // The tick count becomes the tag value, so each ghost tag written for an asset is
         // distinct. For example, the result has the form "[<ghost type name>]638000000000000000".
         string t = '[' + GADDefs.SystemTagTypeNames[6]/*ESystemTagType::Ghost*/ + ']' + ticksField;
-        Module1.acb(Module1.tm, Asset.FullName, t, true);
+        Module1.LocallyAddTagToAsset(Module1.GGameAssetDatabase, Asset.FullName, t, true);
     }
 
     /// <summary>
@@ -707,7 +707,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
         string t;
         string tagValue = "";
         t = '[' + GADDefs.SystemTagTypeNames[5]/*Unverified*/ + ']' + tagValue;
-        Module1.acc(Module1.tm, Asset.FullName, t);
+        Module1.LocallyRemoveTagFromAsset(Module1.GGameAssetDatabase, Asset.FullName, t);
     }
 
     public virtual NameSet GetAssetTypeNames() {
@@ -717,8 +717,8 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
     public unsafe uint ContainsCookedPackageInSet(TArray<UPackage> Packages) {
         // Null entries are skipped. The method returns 1 as soon as one package has this flag bit
         // set, otherwise 0.
-        for (int i = 0; i < Module1.aog(Packages); ++i) {
-            UPackage* t = *Module1.bcs(Packages, i);
+        for (int i = 0; i < Module1.NumPackages(Packages); ++i) {
+            UPackage* t = *Module1.GetPackage(Packages, i);
             if (t != null && (*(int*)((nint)t + 224) & 8) != 0) {
                 return 1;
             }
@@ -765,7 +765,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
     /// </summary>
     /// <param name="Packages">The packages to check out.</param>
     protected unsafe void CheckOutRootPackages(TArray<UPackage> Packages) {
-        Module1.ays(Packages);
+        Module1.CheckOutPackages(Packages);
     }
 
     /// <summary>
@@ -778,24 +778,24 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
         // step with Packages, so the two arrays must have the same length and order.
         if (EvtArgs.Command == PackageCommands.FullyLoadPackage) {
             t = false;
-            for (int i = 0; i < Module1.aog(Packages); ++i) {
-                UPackage* packagePtr = *Module1.bcs(Packages, i);
+            for (int i = 0; i < Module1.NumPackages(Packages); ++i) {
+                UPackage* packagePtr = *Module1.GetPackage(Packages, i);
                 if (packagePtr == null) {
-                    FString* pathName = Module1.bcp(PackageNames, i);
-                    string name = new string(Module1.ajn(pathName), 0, Module1.ajs(pathName));
+                    FString* pathName = Module1.GetNameString(PackageNames, i);
+                    string name = new string(Module1.GetStringChars(pathName), 0, Module1.GetStringLength(pathName));
                     if (IsAssetValidForLoading(name)) {
                         t = true;
                         break;
                     }
-                } else if (Module1.avz(packagePtr) == (uint)0) {
+                } else if (Module1.IsFullyLoaded(packagePtr) == (uint)0) {
                     t = true;
                     break;
                 }
             }
         } else if (EvtArgs.Command == PackageCommands.UnloadPackage || EvtArgs.Command == ApplicationCommands.Save || EvtArgs.Command == PackageCommands.CheckErrors) {
             t = false;
-            for (int i = 0; i < Module1.aog(Packages); ++i) {
-                if (*Module1.bcs(Packages, i) != null) {
+            for (int i = 0; i < Module1.NumPackages(Packages); ++i) {
+                if (*Module1.GetPackage(Packages, i) != null) {
                     t = true;
                     break;
                 }
@@ -830,7 +830,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
                 // enabled only when that index lies in [0, count) and the stored class entry is
                 // non-zero. A null parameter enables it unconditionally.
                 int index = (int)EventArgs.Parameter - IDM_ASSET_NEW_FACTORY_OBJECT_1;
-                if (ObjectFactoryClasses.IsValid() && index >= 0 && index < Module1.apb(ObjectFactoryClasses.op_MemberSelection()) && *(int*)Module1.apc(ObjectFactoryClasses.Get(), index) != 0) {
+                if (ObjectFactoryClasses.IsValid() && index >= 0 && index < Module1.NumClasses(ObjectFactoryClasses.op_MemberSelection()) && *(int*)Module1.GetClass(ObjectFactoryClasses.Get(), index) != 0) {
                     b = true;
                 }
             }
@@ -899,8 +899,8 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
     /// <param name="InPackages">The set of packages to sync to.</param>
     public unsafe void SyncToPackages(TArray<UPackage> InPackages) {
         List<ObjectContainerNode> packageNodes = new List<ObjectContainerNode>();
-        for (int i = 0; i < Module1.aog(InPackages); ++i) {
-            UPackage* t = *Module1.bcs(InPackages, i);
+        for (int i = 0; i < Module1.NumPackages(InPackages); ++i) {
+            UPackage* t = *Module1.GetPackage(InPackages, i);
             ObjectContainerNode newPackageNode = UPackageToPackage(t);
             // Packages with no matching tree node are left out of the selection instead of failing
             // the whole sync.
@@ -921,7 +921,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
         // The browser is brought up through the editor only when it has a native host. The search
         // box is focused in either case.
         if (t != null) {
-            Module1.aww(Module1.awr(Module1.GUnrealEd), Module1.amb((WxBrowser*)t), (uint)1);
+            Module1.ShowBrowser(Module1.GetBrowserManager(Module1.GUnrealEd), Module1.GetPaneId((WxBrowser*)t), (uint)1);
         }
         ContentBrowserCtrl.FilterPanel.GoToSearchBox();
     }
@@ -1072,7 +1072,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
         }
 
         // Add the loaded objects with a per-tick time limit
-        int queryLength = Module1.aqb(CachedQueryAssetFullNameFNamesFromGAD.op_MemberSelection()) + Module1.ans(CachedQueryObjects.op_MemberSelection());
+        int queryLength = Module1.NumAssetFullNames(CachedQueryAssetFullNameFNamesFromGAD.op_MemberSelection()) + Module1.NumObjects(CachedQueryObjects.op_MemberSelection());
         if (QueryEngineState == EContentBrowserQueryState.AddLoadedAssets) {
             if (AssetQuery_AddLoadedAssets(t, queryMode)) {
                 QueryEngineState = EContentBrowserQueryState.AddNonLoadedAssets;
@@ -1097,7 +1097,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
             } else {
                 // The non-loaded phase starts counting after the loaded objects. With 50 objects
                 // and an index of 100, progress is (50 + 100) * 100 / 200 = 75%.
-                ContentBrowserCtrl.SetAssetUpdateProgress(((Module1.ans(CachedQueryObjects.op_MemberSelection()) + CachedQueryIteratorIndex) * 100.0) / queryLength);
+                ContentBrowserCtrl.SetAssetUpdateProgress(((Module1.NumObjects(CachedQueryObjects.op_MemberSelection()) + CachedQueryIteratorIndex) * 100.0) / queryLength);
             }
         }
 
@@ -1127,7 +1127,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
             void* fullNameFNamesMemory = Module1.@new(72u);
             if (fullNameFNamesMemory != null) {
                 try {
-                    fullNameFNames = Module1.apz((FGADAssetFullNameFNames*)fullNameFNamesMemory);
+                    fullNameFNames = Module1.ConstructAssetFullNameFNames((FGADAssetFullNameFNames*)fullNameFNamesMemory);
                 } catch {
                     Module1.delete(fullNameFNamesMemory);
                     throw;
@@ -1144,7 +1144,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
             void* loadedAssetFullNamesMemory = Module1.@new(60u);
             if (loadedAssetFullNamesMemory != null) {
                 try {
-                    loadedAssetFullNames = Module1.ara((TArray<FName>*)loadedAssetFullNamesMemory);
+                    loadedAssetFullNames = Module1.ConstructNameArray((TArray<FName>*)loadedAssetFullNamesMemory);
                 } catch {
                     Module1.delete(loadedAssetFullNamesMemory);
                     throw;
@@ -1156,7 +1156,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
         // Clear the callback caches
         var tPtr = CallbackEventObjects;
         if (tPtr.op_Implicit()) {
-            Module1.anv(tPtr.op_MemberSelection(), 0);
+            Module1.EmptyObjects(tPtr.op_MemberSelection(), 0);
         }
         CachedQueryIteratorIndex = 0;
         // After this call the state is always Idle, whatever state the query was in before.
@@ -1205,8 +1205,8 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
 
             // A full tree rebuild discards the per-package callback list, so the UI pass that
             // follows refreshes every node instead of only the packages that were reported.
-            if (CallbackEventPackages.op_Implicit() && Module1.aog(CallbackEventPackages.op_MemberSelection()) > 0) {
-                Module1.aok(CallbackEventPackages.op_MemberSelection(), 0);
+            if (CallbackEventPackages.op_Implicit() && Module1.NumPackages(CallbackEventPackages.op_MemberSelection()) > 0) {
+                Module1.EmptyPackages(CallbackEventPackages.op_MemberSelection(), 0);
                 bPackageListUpdateUIRequested = true;
             }
             UpdatePackagesTree();
@@ -1217,10 +1217,10 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
             bPackageListUpdateUIRequested = false;
             // When individual packages were reported, only their nodes are refreshed. Otherwise
             // the whole tree is walked.
-            if (CallbackEventPackages.op_Implicit() && Module1.aog(CallbackEventPackages.op_MemberSelection()) > 0) {
+            if (CallbackEventPackages.op_Implicit() && Module1.NumPackages(CallbackEventPackages.op_MemberSelection()) > 0) {
                 TArray<UPackage> o = CallbackEventPackages.Get();
-                for (int i = 0; i < Module1.aog(o); ++i) {
-                    UPackage* unrealPackage = *Module1.aoh(o, i);
+                for (int i = 0; i < Module1.NumPackages(o); ++i) {
+                    UPackage* unrealPackage = *Module1.GetPackage(o, i);
                     ObjectContainerNode packageItem = UPackageToPackage(unrealPackage);
                     UpdatePackagesTreeUI(packageItem, unrealPackage);
                 }
@@ -1230,8 +1230,8 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
         }
 
         // The callback package list is always empty after this method, whichever branches ran.
-        if (CallbackEventPackages.op_Implicit() && Module1.aog(CallbackEventPackages.op_MemberSelection()) > 0) {
-            Module1.aok(CallbackEventPackages.op_MemberSelection(), 0);
+        if (CallbackEventPackages.op_Implicit() && Module1.NumPackages(CallbackEventPackages.op_MemberSelection()) > 0) {
+            Module1.EmptyPackages(CallbackEventPackages.op_MemberSelection(), 0);
         }
     }
 
@@ -1261,13 +1261,13 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
             bAssetViewUpdateUIRequested = false;
 
             var tPtr = CallbackEventSyncObjects;
-            if (tPtr.op_Implicit() && Module1.ans(tPtr.op_MemberSelection()) > 0) {
+            if (tPtr.op_Implicit() && Module1.NumObjects(tPtr.op_MemberSelection()) > 0) {
                 // SyncToObjects returning true forces a full rather than quick query.
                 bool t = SyncToObjects(CallbackEventSyncObjects.Get());
 
                 // Don't override a forced query
                 bDoFullAssetViewUpdate = bDoFullAssetViewUpdate || t;
-                Module1.anv(CallbackEventSyncObjects.op_MemberSelection(), 0);
+                Module1.EmptyObjects(CallbackEventSyncObjects.op_MemberSelection(), 0);
             }
         } else if (bAssetViewUpdateRequested) {
             bAssetViewUpdateRequested = false;
@@ -1283,8 +1283,8 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
                 TArray<UObject> t = tPtr.Get();
                 // Removes objects from the callback list until it is empty or a null entry is met.
                 // Each object is refreshed with the flags collected since the last UI update.
-                while (Module1.ans(t) > 0) {
-                    UObject* uObjectPtr = Module1.anu(t);
+                while (Module1.NumObjects(t) > 0) {
+                    UObject* uObjectPtr = Module1.PopObject(t);
                     if (uObjectPtr == null) {
                         break;
                     }
@@ -1297,7 +1297,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
     }
 
     protected unsafe void GetFilteredPackageList(TMap<FName, FName> ObjectTypes, FPackageCategoryMap* OutFilteredPackageMap, FPackageCategoryMap* OutGroupPackages, TArray<UPackage> OutPackageList) {
-        Module1.azb(ObjectTypes, OutFilteredPackageMap, OutGroupPackages, OutPackageList);
+        Module1.GetFilteredPackageList(ObjectTypes, OutFilteredPackageMap, OutGroupPackages, OutPackageList);
     }
 
     protected unsafe void UpdatePackagesTreeUI(UPackage* UnrealPackage) {
@@ -1364,17 +1364,17 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
 
     protected unsafe void UpdatePackageSCCState(ObjectContainerNode PackageItem, UPackage* UnrealPackage) {
         if (PackageItem != null && UnrealPackage != null) {
-            ESourceControlState t = Module1.alb(UnrealPackage);
+            ESourceControlState t = Module1.GetSourceControlState(UnrealPackage);
             UpdatePackageSCCState(PackageItem, t);
         }
     }
 
     protected unsafe void UpdatePackageSCCState(TArray<UPackage> UnrealPackages) {
-        for (int i = 0; i < Module1.aog(UnrealPackages); ++i) {
-            UPackage* unrealPackage = *Module1.bcs(UnrealPackages, i);
+        for (int i = 0; i < Module1.NumPackages(UnrealPackages); ++i) {
+            UPackage* unrealPackage = *Module1.GetPackage(UnrealPackages, i);
             ObjectContainerNode packageItem = UPackageToPackage(unrealPackage);
             if (packageItem != null && unrealPackage != null) {
-                ESourceControlState sccState = Module1.alb(unrealPackage);
+                ESourceControlState sccState = Module1.GetSourceControlState(unrealPackage);
                 UpdatePackageSCCState(packageItem, sccState);
             }
         }
@@ -1382,12 +1382,12 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
 
     protected unsafe void UpdateCollectionsListUI() {
         ContentBrowser.SourcesPanelModel currentSources = ContentBrowserCtrl.MySources;
-        FGameAssetDatabase* database = Module1.tm;
+        FGameAssetDatabase* database = Module1.GGameAssetDatabase;
 
         // Update asset counts for shared collections
         foreach (ContentBrowser.Collection shared in currentSources.SharedCollections) {
             List<string> tags = null;
-            Module1.abp(database, shared.Name, EGADCollection.Type.Shared, out tags);
+            Module1.QueryAssetsInCollection(database, shared.Name, EGADCollection.Type.Shared, out tags);
             // Counts are re-read from the database for every collection on each UI refresh.
             shared.NumAssets = tags.Count;
         }
@@ -1395,7 +1395,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
         // Update asset counts for user collections
         foreach (ContentBrowser.Collection user in currentSources.PrivateCollections) {
             List<string> tags = null;
-            Module1.abp(database, user.Name, EGADCollection.Type.User, out tags);
+            Module1.QueryAssetsInCollection(database, user.Name, EGADCollection.Type.User, out tags);
             user.NumAssets = tags.Count;
         }
     }
@@ -1443,10 +1443,10 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
         if (InProposedDefaultCommand == INDEX_NONE) {
             int i = 0;
             do {
-                if (i >= Module1.asf(SupportedCommands)) {
+                if (i >= Module1.NumCommands(SupportedCommands)) {
                     break;
                 }
-                if (*(int*)Module1.asg(SupportedCommands, i) == IDM_PREVIEW_ASSET) {
+                if (*(int*)Module1.GetCommand(SupportedCommands, i) == IDM_PREVIEW_ASSET) {
                     t = IDM_PREVIEW_ASSET;
                 }
                 i++;
@@ -1502,7 +1502,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
     /// <param name="AssetPathName">Fully qualified path to an asset</param>
     /// <returns>true if the asset can be loaded</returns>
     public virtual bool IsAssetValidForLoading(string AssetPathName) {
-        return Module1.adt(AssetPathName);
+        return Module1.IsAssetValidForLoading(AssetPathName);
     }
 
     /// <summary>
@@ -1511,7 +1511,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
     /// <param name="AssetPathName">Fully qualified path to an asset</param>
     /// <returns>true if the asset can be placed</returns>
     public virtual bool IsAssetValidForPlacing(string AssetPathName) {
-        return Module1.adu(AssetPathName);
+        return Module1.IsAssetValidForPlacing(AssetPathName);
     }
 
     /// <summary>

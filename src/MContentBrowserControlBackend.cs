@@ -161,7 +161,7 @@ internal partial class MContentBrowserControl {
     /// Creates an object with the chosen factory in the first selected package, then shows it.
     /// </summary>
     protected unsafe void ExecuteMenuCommand(object Sender, ExecutedRoutedEventArgs EventArgs) {
-        int factory = *(int*)Module1.apc(ObjectFactoryClasses.Get(), (int)EventArgs.Parameter - IDM_ASSET_NEW_FACTORY_OBJECT_1);
+        int factory = *(int*)Module1.GetClass(ObjectFactoryClasses.Get(), (int)EventArgs.Parameter - IDM_ASSET_NEW_FACTORY_OBJECT_1);
         using (TArray<UPackage> packages = new TArray<UPackage>()) {
             GetSelectedPackages(packages, 0, 1);
             if (packages.Num == 0) {
@@ -306,7 +306,7 @@ internal partial class MContentBrowserControl {
         IEnumerable<string> names = bInRootOnly ? outermostNames : pathNames;
         foreach (string name in bInSortByName != 0 ? names.OrderBy(n => n, StringComparer.OrdinalIgnoreCase) : names) {
             UPackage* package = Module1.FindPackage(name);
-            if (package != null && (bInFullyLoadedOnly == 0 || Module1.avz(package) != 0)) {
+            if (package != null && (bInFullyLoadedOnly == 0 || Module1.IsFullyLoaded(package) != 0)) {
                 OutPackageList.AddPtr(package);
             }
         }
@@ -372,8 +372,8 @@ internal partial class MContentBrowserControl {
     /// Reads the shared and private collections from the database into the sources panel.
     /// </summary>
     protected unsafe void UpdateCollectionsList() {
-        UpdateCollections(ContentBrowserCtrl.MySources.SharedCollections, Module1.GetCollectionNames(Module1.tm, EGADCollection.Type.Shared));
-        UpdateCollections(ContentBrowserCtrl.MySources.PrivateCollections, Module1.GetCollectionNames(Module1.tm, EGADCollection.Type.User));
+        UpdateCollections(ContentBrowserCtrl.MySources.SharedCollections, Module1.GetCollectionNames(Module1.GGameAssetDatabase, EGADCollection.Type.Shared));
+        UpdateCollections(ContentBrowserCtrl.MySources.PrivateCollections, Module1.GetCollectionNames(Module1.GGameAssetDatabase, EGADCollection.Type.User));
     }
 
     private static void UpdateCollections(ObservableCollection<Collection> InOutCollections, List<string> InNames) {
@@ -421,7 +421,7 @@ internal partial class MContentBrowserControl {
         AssetItem item = FindAssetItem(fullName);
         if (item != null) {
             FObjectThumbnail* thumbnail = Module1.GetThumbnail(fullName);
-            if (item.Thumbnail is WriteableBitmap bitmap && bitmap.PixelWidth == Module1.akp(thumbnail) && bitmap.PixelHeight == Module1.akq(thumbnail)) {
+            if (item.Thumbnail is WriteableBitmap bitmap && bitmap.PixelWidth == Module1.GetThumbnailWidth(thumbnail) && bitmap.PixelHeight == Module1.GetThumbnailHeight(thumbnail)) {
                 CopyThumbnailToWriteableBitmap(thumbnail, bitmap);
             } else {
                 item.Thumbnail = CreateWriteableBitmapForThumbnail(thumbnail);
@@ -430,9 +430,9 @@ internal partial class MContentBrowserControl {
     }
 
     protected unsafe void CopyThumbnailToWriteableBitmap(FObjectThumbnail* InThumbnail, WriteableBitmap InBitmap) {
-        TArray<byte> pixels = Module1.ayc(InThumbnail);
-        int width = Module1.akp(InThumbnail);
-        InBitmap.WritePixels(new System.Windows.Int32Rect(0, 0, width, Module1.akq(InThumbnail)), (IntPtr)Module1.bcr(pixels, 0), Module1.aoa(pixels), width * 4);
+        TArray<byte> pixels = Module1.GetThumbnailData(InThumbnail);
+        int width = Module1.GetThumbnailWidth(InThumbnail);
+        InBitmap.WritePixels(new System.Windows.Int32Rect(0, 0, width, Module1.GetThumbnailHeight(InThumbnail)), (IntPtr)Module1.GetByte(pixels, 0), Module1.NumBytes(pixels), width * 4);
     }
 
     // ---- The asset query
@@ -461,11 +461,11 @@ internal partial class MContentBrowserControl {
 
         HashSet<string> inCollections = new HashSet<string>();
         foreach (string name in query.SelectedSharedCollectionNames) {
-            Module1.abp(Module1.tm, name, EGADCollection.Type.Shared, out List<string> assets);
+            Module1.QueryAssetsInCollection(Module1.GGameAssetDatabase, name, EGADCollection.Type.Shared, out List<string> assets);
             inCollections.UnionWith(assets);
         }
         foreach (string name in query.SelectedPrivateCollectionNames) {
-            Module1.abp(Module1.tm, name, EGADCollection.Type.User, out List<string> assets);
+            Module1.QueryAssetsInCollection(Module1.GGameAssetDatabase, name, EGADCollection.Type.User, out List<string> assets);
             inCollections.UnionWith(assets);
         }
 
@@ -477,7 +477,7 @@ internal partial class MContentBrowserControl {
                 loaded.Add(inMemory.FullName);
             }
         }
-        foreach (string fullName in Module1.GetAssetFullNames(Module1.tm)) {
+        foreach (string fullName in Module1.GetAssetFullNames(Module1.GGameAssetDatabase)) {
             if (!loaded.Contains(fullName) && (inCollections.Contains(fullName) || IsPathSelected(fullName.Substring(fullName.IndexOf(' ') + 1), query.SelectedPathNames))) {
                 CachedQueryAssetFullNameFNamesFromGAD.Get().FullNames.Add(Module1.FindName(fullName));
             }
@@ -524,7 +524,7 @@ internal partial class MContentBrowserControl {
             if (Module1.appSeconds() - InStartSeconds > AssetQueryTimeSlice) {
                 return false;
             }
-            AddAssetItem(Module1.NameToString(*Module1.aqh(fullNames, CachedQueryIteratorIndex)), false, InMode);
+            AddAssetItem(Module1.NameToString(*Module1.GetName(fullNames, CachedQueryIteratorIndex)), false, InMode);
         }
         return true;
     }

@@ -64,7 +64,7 @@ internal static unsafe class Module1 {
     private static readonly Dictionary<string, nint> Thumbnails = new Dictionary<string, nint>();
 
     public static readonly WxEditorApp* GApp = (WxEditorApp*)@new((uint)sizeof(WxEditorApp));
-    public static readonly FGameAssetDatabase* tm = NewDatabase();
+    public static readonly FGameAssetDatabase* GGameAssetDatabase = NewDatabase();
     public static readonly UEditorEngine* GUnrealEd = (UEditorEngine*)@new(1);
     private static readonly WxBrowserManager* BrowserManager = (WxBrowserManager*)@new(1);
     /// <summary>Non-zero while play-in-editor runs.</summary>
@@ -105,12 +105,12 @@ internal static unsafe class Module1 {
         return Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency;
     }
 
-    public static FGADAssetFullNameFNames* apz(FGADAssetFullNameFNames* InMemory) {
+    public static FGADAssetFullNameFNames* ConstructAssetFullNameFNames(FGADAssetFullNameFNames* InMemory) {
         *InMemory = new FGADAssetFullNameFNames();
         return InMemory;
     }
 
-    public static TArray<FName>* ara(TArray<FName>* InMemory) {
+    public static TArray<FName>* ConstructNameArray(TArray<FName>* InMemory) {
         *InMemory = new TArray<FName>();
         return InMemory;
     }
@@ -122,15 +122,15 @@ internal static unsafe class Module1 {
         OutString->Num = InText.Length;
     }
 
-    public static char* ajn(FString* InString) {
+    public static char* GetStringChars(FString* InString) {
         return InString->Data;
     }
 
-    public static int ajs(FString* InString) {
+    public static int GetStringLength(FString* InString) {
         return InString->Num;
     }
 
-    public static string adi(FString* InString) {
+    public static string FStringToString(FString* InString) {
         return new string(InString->Data, 0, InString->Num);
     }
 
@@ -159,30 +159,28 @@ internal static unsafe class Module1 {
         return texts;
     }
 
-    public static FString* ami(int InNameIndex) {
+    public static FString* GetNameString(int InNameIndex) {
         return (FString*)NameStrings[InNameIndex];
     }
 
     // ---- Array access
 
-    public static int ans(TArray<UObject> InArray) => InArray.Num;
-    public static UObject* anu(TArray<UObject> InArray) => InArray.Pop();
-    public static void anv(TArray<UObject> InArray, int InSlack) => InArray.Empty();
-    public static int aog(TArray<UPackage> InArray) => InArray.Num;
-    public static UPackage** aoh(TArray<UPackage> InArray, int InIndex) => (UPackage**)InArray.Slot(InIndex);
-    public static UPackage** bcs(TArray<UPackage> InArray, int InIndex) => (UPackage**)InArray.Slot(InIndex);
-    public static void aok(TArray<UPackage> InArray, int InSlack) => InArray.Empty();
-    public static int apb(TArray<UClass> InArray) => InArray.Num;
-    public static UClass** apc(TArray<UClass> InArray, int InIndex) => (UClass**)InArray.Slot(InIndex);
-    public static int aqg(TArray<FName> InArray) => InArray.Num;
-    public static FName* aqh(TArray<FName> InArray, int InIndex) => (FName*)InArray.Slot(InIndex);
-    public static FString* bcp(TArray<FName> InArray, int InIndex) => ami(((FName*)InArray.Slot(InIndex))->Index);
-    public static int asf(TArray<FObjectSupportedCommandType> InArray) => InArray.Num;
-    public static FObjectSupportedCommandType* asg(TArray<FObjectSupportedCommandType> InArray, int InIndex) => (FObjectSupportedCommandType*)InArray.Slot(InIndex);
-    public static FObjectSupportedCommandType* bcv(TArray<FObjectSupportedCommandType> InArray, int InIndex) => (FObjectSupportedCommandType*)InArray.Slot(InIndex);
-    public static int aoa(TArray<byte> InArray) => InArray.Num;
-    public static byte* bcr(TArray<byte> InArray, int InIndex) => (byte*)InArray.Slot(InIndex);
-    public static int aqb(FGADAssetFullNameFNames InNames) => InNames.FullNames.Num;
+    public static int NumObjects(TArray<UObject> InArray) => InArray.Num;
+    public static UObject* PopObject(TArray<UObject> InArray) => InArray.Pop();
+    public static void EmptyObjects(TArray<UObject> InArray, int InSlack) => InArray.Empty();
+    public static int NumPackages(TArray<UPackage> InArray) => InArray.Num;
+    public static UPackage** GetPackage(TArray<UPackage> InArray, int InIndex) => (UPackage**)InArray.Slot(InIndex);
+    public static void EmptyPackages(TArray<UPackage> InArray, int InSlack) => InArray.Empty();
+    public static int NumClasses(TArray<UClass> InArray) => InArray.Num;
+    public static UClass** GetClass(TArray<UClass> InArray, int InIndex) => (UClass**)InArray.Slot(InIndex);
+    public static int NumNames(TArray<FName> InArray) => InArray.Num;
+    public static FName* GetName(TArray<FName> InArray, int InIndex) => (FName*)InArray.Slot(InIndex);
+    public static FString* GetNameString(TArray<FName> InArray, int InIndex) => GetNameString(((FName*)InArray.Slot(InIndex))->Index);
+    public static int NumCommands(TArray<FObjectSupportedCommandType> InArray) => InArray.Num;
+    public static FObjectSupportedCommandType* GetCommand(TArray<FObjectSupportedCommandType> InArray, int InIndex) => (FObjectSupportedCommandType*)InArray.Slot(InIndex);
+    public static int NumBytes(TArray<byte> InArray) => InArray.Num;
+    public static byte* GetByte(TArray<byte> InArray, int InIndex) => (byte*)InArray.Slot(InIndex);
+    public static int NumAssetFullNames(FGADAssetFullNameFNames InNames) => InNames.FullNames.Num;
 
     // ---- The world that the host fills
 
@@ -265,11 +263,11 @@ internal static unsafe class Module1 {
         return AssetTags.Keys;
     }
 
-    public static void aax(FGameAssetDatabase* InDatabase, out List<string> OutTags, ETagQueryOptions.Type InOptions) {
+    public static void QueryAllTags(FGameAssetDatabase* InDatabase, out List<string> OutTags, ETagQueryOptions.Type InOptions) {
         OutTags = Tags.Where(t => InOptions == ETagQueryOptions.Type.AllTags || !IsSystemTag(t)).OrderBy(t => t).ToList();
     }
 
-    public static void abc(FGameAssetDatabase* InDatabase, string InFullName, ETagQueryOptions.Type InOptions, out List<string> OutTags) {
+    public static void QueryTagsForAsset(FGameAssetDatabase* InDatabase, string InFullName, ETagQueryOptions.Type InOptions, out List<string> OutTags) {
         OutTags = TagsOfAsset(InFullName).Where(t => InOptions == ETagQueryOptions.Type.AllTags || !IsSystemTag(t)).ToList();
     }
 
@@ -278,11 +276,11 @@ internal static unsafe class Module1 {
         return InTag.Substring(InTag.IndexOf(']') + 1).Length > 0;
     }
 
-    public static bool abe(FGameAssetDatabase* InDatabase, string InTag) {
+    public static bool CreateTag(FGameAssetDatabase* InDatabase, string InTag) {
         return !IsReadOnly(InDatabase) && HasValue(InTag) && Tags.Add(InTag);
     }
 
-    public static bool abf(FGameAssetDatabase* InDatabase, string InTag) {
+    public static bool DestroyTag(FGameAssetDatabase* InDatabase, string InTag) {
         if (IsReadOnly(InDatabase) || !Tags.Remove(InTag)) {
             return false;
         }
@@ -293,7 +291,7 @@ internal static unsafe class Module1 {
     }
 
     /// <summary>Gives the assets of one tag another tag too; a move then destroys the first tag.</summary>
-    public static bool abg(FGameAssetDatabase* InDatabase, string InFromTag, string InToTag, bool bInMove) {
+    public static bool CopyTag(FGameAssetDatabase* InDatabase, string InFromTag, string InToTag, bool bInMove) {
         if (IsReadOnly(InDatabase) || !Tags.Contains(InFromTag) || !HasValue(InToTag) || InFromTag == InToTag) {
             return false;
         }
@@ -303,22 +301,22 @@ internal static unsafe class Module1 {
                 tags.Add(InToTag);
             }
         }
-        return !bInMove || abf(InDatabase, InFromTag);
+        return !bInMove || DestroyTag(InDatabase, InFromTag);
     }
 
-    public static string abt(ESystemTagType InType, string InValue) {
+    public static string MakeSystemTag(ESystemTagType InType, string InValue) {
         return "[" + GADDefs.SystemTagTypeNames[(int)InType] + "]" + InValue;
     }
 
     private static string CollectionTag(string InName, EGADCollection.Type InType) {
-        return abt(InType == EGADCollection.Type.Shared ? ESystemTagType.SharedCollection : ESystemTagType.UserCollection, InName);
+        return MakeSystemTag(InType == EGADCollection.Type.Shared ? ESystemTagType.SharedCollection : ESystemTagType.UserCollection, InName);
     }
 
-    public static bool abj(FGameAssetDatabase* InDatabase, string InFromName, EGADCollection.Type InFromType, string InToName, EGADCollection.Type InToType, bool bInMove) {
-        return abg(InDatabase, CollectionTag(InFromName, InFromType), CollectionTag(InToName, InToType), bInMove);
+    public static bool CopyCollection(FGameAssetDatabase* InDatabase, string InFromName, EGADCollection.Type InFromType, string InToName, EGADCollection.Type InToType, bool bInMove) {
+        return CopyTag(InDatabase, CollectionTag(InFromName, InFromType), CollectionTag(InToName, InToType), bInMove);
     }
 
-    public static void abp(FGameAssetDatabase* InDatabase, string InName, EGADCollection.Type InType, out List<string> OutAssetFullNames) {
+    public static void QueryAssetsInCollection(FGameAssetDatabase* InDatabase, string InName, EGADCollection.Type InType, out List<string> OutAssetFullNames) {
         string tag = CollectionTag(InName, InType);
         OutAssetFullNames = AssetTags.Where(a => a.Value.Contains(tag)).Select(a => a.Key).ToList();
     }
@@ -329,7 +327,7 @@ internal static unsafe class Module1 {
         return Tags.Where(t => t.StartsWith(prefix)).Select(t => t.Substring(prefix.Length)).OrderBy(n => n).ToList();
     }
 
-    public static bool aaz(FGameAssetDatabase* InDatabase, List<string> InFullNames, string InTag) {
+    public static bool AddTagToAssets(FGameAssetDatabase* InDatabase, List<string> InFullNames, string InTag) {
         if (IsReadOnly(InDatabase) || InFullNames.Count == 0 || !Tags.Contains(InTag)) {
             return false;
         }
@@ -339,7 +337,7 @@ internal static unsafe class Module1 {
         return true;
     }
 
-    public static bool aba(FGameAssetDatabase* InDatabase, List<string> InFullNames, string InTag) {
+    public static bool RemoveTagFromAssets(FGameAssetDatabase* InDatabase, List<string> InFullNames, string InTag) {
         if (IsReadOnly(InDatabase) || InFullNames.Count == 0) {
             return false;
         }
@@ -350,30 +348,30 @@ internal static unsafe class Module1 {
     }
 
     /// <summary>Tags one asset in the local copy of the database, which stays writable.</summary>
-    public static void acb(FGameAssetDatabase* InDatabase, string InFullName, string InTag, bool bInAddToCatalog) {
+    public static void LocallyAddTagToAsset(FGameAssetDatabase* InDatabase, string InFullName, string InTag, bool bInAddToCatalog) {
         TagsOfAsset(InFullName).Add(InTag);
         if (bInAddToCatalog) {
             Tags.Add(InTag);
         }
     }
 
-    public static void acc(FGameAssetDatabase* InDatabase, string InFullName, string InTag) {
+    public static void LocallyRemoveTagFromAsset(FGameAssetDatabase* InDatabase, string InFullName, string InTag) {
         TagsOfAsset(InFullName).Remove(InTag);
     }
 
     // ---- Classes, factories, objects
 
     /// <summary>Can the package or asset with this path be loaded?</summary>
-    public static bool adt(string InPathName) {
+    public static bool IsAssetValidForLoading(string InPathName) {
         return FindPackage(InPathName) != null || Objects.Any(o => string.Equals(o.PathName, InPathName, StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>Can the asset be placed in the level? Only objects in memory can.</summary>
-    public static bool adu(string InPathName) {
+    public static bool IsAssetValidForPlacing(string InPathName) {
         return FindObject(InPathName) != null;
     }
 
-    public static UObject* auz(int InClassHandle, uint InFlags) {
+    public static UObject* GetDefaultObject(int InClassHandle, uint InFlags) {
         return Classes[InClassHandle - 1].DefaultObject;
     }
 
@@ -444,18 +442,18 @@ internal static unsafe class Module1 {
         return (FObjectThumbnail*)thumbnail;
     }
 
-    public static int akp(FObjectThumbnail* InThumbnail) => InThumbnail->Width;
-    public static int akq(FObjectThumbnail* InThumbnail) => InThumbnail->Height;
-    public static TArray<byte> ayc(FObjectThumbnail* InThumbnail) => InThumbnail->Data;
+    public static int GetThumbnailWidth(FObjectThumbnail* InThumbnail) => InThumbnail->Width;
+    public static int GetThumbnailHeight(FObjectThumbnail* InThumbnail) => InThumbnail->Height;
+    public static TArray<byte> GetThumbnailData(FObjectThumbnail* InThumbnail) => InThumbnail->Data;
 
     // ---- Packages
 
-    public static ESourceControlState alb(UPackage* InPackage) => PackageOf(InPackage).SCCState;
+    public static ESourceControlState GetSourceControlState(UPackage* InPackage) => PackageOf(InPackage).SCCState;
 
-    public static uint avz(UPackage* InPackage) => PackageOf(InPackage).Outermost.bFullyLoaded ? 1u : 0u;
+    public static uint IsFullyLoaded(UPackage* InPackage) => PackageOf(InPackage).Outermost.bFullyLoaded ? 1u : 0u;
 
     /// <summary>Checks the packages out of source control, unless somebody else has them.</summary>
-    public static void ays(TArray<UPackage> InPackages) {
+    public static void CheckOutPackages(TArray<UPackage> InPackages) {
         for (int i = 0; i < InPackages.Num; ++i) {
             if (InPackages.Ptr(i) != null && PackageOf(InPackages.Ptr(i)).SCCState != ESourceControlState.SCC_CheckedOutOther) {
                 PackageOf(InPackages.Ptr(i)).SCCState = ESourceControlState.SCC_CheckedOut;
@@ -467,7 +465,7 @@ internal static unsafe class Module1 {
     /// The packages that hold objects of the map's classes, with their outer packages, outer ones first.
     /// The category maps are not kept by this stand-in and are left untouched.
     /// </summary>
-    public static void azb(TMap<FName, FName> InObjectTypes, FPackageCategoryMap* OutFilteredPackageMap, FPackageCategoryMap* OutGroupPackages, TArray<UPackage> OutPackages) {
+    public static void GetFilteredPackageList(TMap<FName, FName> InObjectTypes, FPackageCategoryMap* OutFilteredPackageMap, FPackageCategoryMap* OutGroupPackages, TArray<UPackage> OutPackages) {
         HashSet<PackageRecord> found = new HashSet<PackageRecord>();
         foreach (ObjectRecord obj in Objects.Where(o => InObjectTypes.Find(FindName(o.Class.Name)) != null)) {
             for (PackageRecord package = obj.Package; package != null; package = package.Outer) {
@@ -509,11 +507,11 @@ internal static unsafe class Module1 {
         return host;
     }
 
-    public static WxBrowserManager* awr(UEditorEngine* InEditor) => BrowserManager;
+    public static WxBrowserManager* GetBrowserManager(UEditorEngine* InEditor) => BrowserManager;
 
-    public static int amb(WxBrowser* InBrowser) => InBrowser->PaneId;
+    public static int GetPaneId(WxBrowser* InBrowser) => InBrowser->PaneId;
 
-    public static void aww(WxBrowserManager* InManager, int InPaneId, uint bInShow) {
+    public static void ShowBrowser(WxBrowserManager* InManager, int InPaneId, uint bInShow) {
         ((WxContentBrowserHost*)Browsers[InPaneId])->bShown = (int)bInShow;
     }
 

@@ -88,21 +88,21 @@ public unsafe class MContentBrowserControlTests {
     public void DatabaseIsReadonlyOnlyWhenBothWriteFlagsAreOff() {
         Browser browser = new Browser();
         Assert.False(browser.IsGameAssetDatabaseReadonly());
-        Module1.tm->bCanWriteCheckpoint = 0;
+        Module1.GGameAssetDatabase->bCanWriteCheckpoint = 0;
         Assert.False(browser.IsGameAssetDatabaseReadonly());
-        Module1.tm->bCanWriteJournal = 0;
+        Module1.GGameAssetDatabase->bCanWriteJournal = 0;
         Assert.True(browser.IsGameAssetDatabaseReadonly());
-        Module1.tm->bCanWriteCheckpoint = Module1.tm->bCanWriteJournal = 1;
+        Module1.GGameAssetDatabase->bCanWriteCheckpoint = Module1.GGameAssetDatabase->bCanWriteJournal = 1;
     }
 
     [Fact]
     public void LocalGhostTagReplacesTheUnverifiedTag() {
         AssetItem asset = new AssetItem("Texture2D", "GhostPkg.Rock", false);
-        Module1.acb(Module1.tm, asset.FullName, "[Unverified]", true);
+        Module1.LocallyAddTagToAsset(Module1.GGameAssetDatabase, asset.FullName, "[Unverified]", true);
         Browser browser = new Browser();
         browser.LocallyTagAssetAsGhost(asset);
         browser.LocallyRemoveUnverifiedTagFromAsset(asset);
-        Module1.abc(Module1.tm, asset.FullName, ETagQueryOptions.Type.AllTags, out List<string> tags);
+        Module1.QueryTagsForAsset(Module1.GGameAssetDatabase, asset.FullName, ETagQueryOptions.Type.AllTags, out List<string> tags);
         Assert.Matches(@"^\[Ghost\]\d+$", Assert.Single(tags));
     }
 
@@ -110,7 +110,7 @@ public unsafe class MContentBrowserControlTests {
     public void FactoryClassesOfferWhatTheyMake() {
         Module1.AddClass("MaterialFactory", null, 0, "Material");
         TArray<UClass> factories = new Browser().FactoryClasses();
-        List<string> made = Enumerable.Range(0, factories.Num).Select(i => Module1.adi(&Module1.auz(*(int*)Module1.apc(factories, i), 0)->Description)).ToList();
+        List<string> made = Enumerable.Range(0, factories.Num).Select(i => Module1.FStringToString(&Module1.GetDefaultObject(*(int*)Module1.GetClass(factories, i), 0)->Description)).ToList();
         Assert.Equal(Module1.Classes.Where(c => c.FactoryFor != null).Select(c => c.FactoryFor), made);
     }
 
@@ -122,9 +122,9 @@ public unsafe class MContentBrowserControlTests {
         Module1.AddObject(Module1.AddPackage("QueryPkgOther"), Texture, "Unselected");
         Module1.AddObject(Module1.AddPackage("ColdPkg", null, 0, false), Texture, "Favorite");
         Module1.AddObject(Module1.AddPackage("ColdPkg2", null, 0, false), Texture, "Cold");
-        string collection = Module1.abt(ESystemTagType.SharedCollection, "Favorites");
-        Assert.True(Module1.abe(Module1.tm, collection));
-        Assert.True(Module1.aaz(Module1.tm, new List<string> { "Texture2D ColdPkg.Favorite" }, collection));
+        string collection = Module1.MakeSystemTag(ESystemTagType.SharedCollection, "Favorites");
+        Assert.True(Module1.CreateTag(Module1.GGameAssetDatabase, collection));
+        Assert.True(Module1.AddTagToAssets(Module1.GGameAssetDatabase, new List<string> { "Texture2D ColdPkg.Favorite" }, collection));
 
         Browser browser = new Browser();
         Assert.True(browser.Gather(new NameSet { "querypkg" }, "Favorites"));
