@@ -162,9 +162,8 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
         // Only the pointer is cleared here. The native browser object itself is not freed by this
         // method.
         NativeBrowserPtr = null;
-        HwndSource t = InteropWindow;
-        if (t != null) {
-            t.Dispose();
+        if (InteropWindow != null) {
+            InteropWindow.Dispose();
             InteropWindow = null;
         }
     }
@@ -173,9 +172,8 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
     /// Destroys the desktop window
     /// </summary>
     protected void DisposeOfInteropWindow() {
-        HwndSource t = InteropWindow;
-        if (t != null) {
-            t.Dispose();
+        if (InteropWindow != null) {
+            InteropWindow.Dispose();
             InteropWindow = null;
         }
     }
@@ -201,7 +199,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
         FString* savePath = (FString*)((nint)Module1.GApp + 188);
         LastSavePath = new string(Module1.GetStringChars(savePath), 0, Module1.GetStringLength(savePath));
         // The import filter always starts at 0 and is not restored like the paths.
-        LastImportFilter = (int)0;
+        LastImportFilter = 0;
 
         // The type and factory lists are filled before MainControl.Initialize runs, because the
         // control reads from this backend while it initializes.
@@ -210,21 +208,20 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
         // The host is created as a visible child of the native parent window at (0, 0), so it
         // moves with that window and is clipped to it.
         HwndSourceParameters parameters = new HwndSourceParameters("ContentBrowserHost");
-        IntPtr t = (IntPtr)InParentWindowHandle;
         parameters.PositionX = 0;
         parameters.PositionY = 0;
-        parameters.ParentWindow = t;
+        parameters.ParentWindow = (IntPtr)InParentWindowHandle;
         const int WS_VISIBLE = 0x10000000;
         const int WS_CHILD = 0x40000000;
         parameters.WindowStyle = WS_VISIBLE | WS_CHILD;
 
-        HwndSource stuffped = InteropWindow = new HwndSource(parameters);
+        InteropWindow = new HwndSource(parameters);
         // Manual sizing leaves the window size to Resize, so it does not follow the size of the
         // WPF content.
-        stuffped.SizeToContent = SizeToContent.Manual;
+        InteropWindow.SizeToContent = SizeToContent.Manual;
 
-        MainControl ctrlbegin = ContentBrowserCtrl = new MainControl();
-        ctrlbegin.Initialize(this);
+        ContentBrowserCtrl = new MainControl();
+        ContentBrowserCtrl.Initialize(this);
         InteropWindow.RootVisual = ContentBrowserCtrl;
         InteropWindow.AddHook(MessageHookFunction);
 
@@ -244,10 +241,9 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
         }
         InitCommandBindings();
 
-        IntPtr o = InteropWindow.Handle;
-        Module1.ShowWindow((HWND__*)o.ToPointer(), 5);
+        Module1.ShowWindow((HWND__*)InteropWindow.Handle.ToPointer(), 5);
 
-        return (uint)1;
+        return 1;
     }
 
     /// <summary>
@@ -316,8 +312,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
     /// </summary>
     public virtual unsafe bool CreateTag(string InTag) {
         if (!Module1.CreateTag(Module1.GGameAssetDatabase, InTag)) {
-            string t = Utils.Localize("ContentBrowser_Warning_FailedCreateTag");
-            ContentBrowserCtrl.PlayWarning(t);
+            ContentBrowserCtrl.PlayWarning(Utils.Localize("ContentBrowser_Warning_FailedCreateTag"));
             return false;
         }
         return true;
@@ -328,8 +323,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
     /// </summary>
     public virtual unsafe bool DestroyTag(string InTag) {
         if (!Module1.DestroyTag(Module1.GGameAssetDatabase, InTag)) {
-            string t = Utils.Localize("ContentBrowser_Warning_FailedDestroyTag");
-            ContentBrowserCtrl.PlayWarning(t);
+            ContentBrowserCtrl.PlayWarning(Utils.Localize("ContentBrowser_Warning_FailedDestroyTag"));
             return false;
         }
         return true;
@@ -342,8 +336,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
         if (Module1.CopyTag(Module1.GGameAssetDatabase, InCurrentTagName, InNewTagName, bInMove)) {
             return true;
         }
-        string t = Utils.Localize("ContentBrowser_Warning_FailedCopyOrRenameTag");
-        ContentBrowserCtrl.PlayWarning(t);
+        ContentBrowserCtrl.PlayWarning(Utils.Localize("ContentBrowser_Warning_FailedCopyOrRenameTag"));
         return false;
     }
 
@@ -362,8 +355,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
             bCollectionListUpdateRequested = true;
             return true;
         }
-        string t = Utils.Localize("ContentBrowser_Warning_FailedCreateCollection");
-        ContentBrowserCtrl.PlayWarning(t);
+        ContentBrowserCtrl.PlayWarning(Utils.Localize("ContentBrowser_Warning_FailedCreateCollection"));
         return false;
     }
 
@@ -371,33 +363,31 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
     /// Instruct the engine to destroy the named collection.
     /// </summary>
     public virtual unsafe bool DestroyCollection(string InCollectionName, EBrowserCollectionType InType) {
-        bool t = false;
+        bool bSucceeded = false;
 
-        EGADCollection.Type endType = ((InType == EBrowserCollectionType.UserCollection) ? EGADCollection.Type.User : EGADCollection.Type.Shared);
-        if (Module1.DestroyTag(Module1.GGameAssetDatabase, Module1.MakeSystemTag((EGADCollection.Type.Shared == endType) ? ESystemTagType.SharedCollection : ESystemTagType.UserCollection, InCollectionName))) {
+        EGADCollection.Type collectionType = (InType == EBrowserCollectionType.UserCollection) ? EGADCollection.Type.User : EGADCollection.Type.Shared;
+        if (Module1.DestroyTag(Module1.GGameAssetDatabase, Module1.MakeSystemTag((EGADCollection.Type.Shared == collectionType) ? ESystemTagType.SharedCollection : ESystemTagType.UserCollection, InCollectionName))) {
             bCollectionListUpdateUIRequested = true;
             bCollectionListUpdateRequested = true;
-            t = true;
+            bSucceeded = true;
         } else {
-            string u = Utils.Localize("ContentBrowser_Warning_FailedDestroyCollection");
-            ContentBrowserCtrl.PlayWarning(u);
+            ContentBrowserCtrl.PlayWarning(Utils.Localize("ContentBrowser_Warning_FailedDestroyCollection"));
         }
-        return t;
+        return bSucceeded;
     }
 
     /// <summary>
     /// Instruct the engine to copy one collection into (or replace) another.
     /// </summary>
     public virtual unsafe bool CopyCollection(string InCurrentCollectionName, EBrowserCollectionType InCurrentType, string InNewCollectionName, EBrowserCollectionType InNewType, bool bInMove) {
-        EGADCollection.Type currents = (InCurrentType == EBrowserCollectionType.UserCollection) ? EGADCollection.Type.User : EGADCollection.Type.Shared;
-        EGADCollection.Type news = (InNewType == EBrowserCollectionType.UserCollection) ? EGADCollection.Type.User : EGADCollection.Type.Shared;
-        if (Module1.CopyCollection(Module1.GGameAssetDatabase, InCurrentCollectionName, currents, InNewCollectionName, news, bInMove)) {
+        EGADCollection.Type currentCollectionType = (InCurrentType == EBrowserCollectionType.UserCollection) ? EGADCollection.Type.User : EGADCollection.Type.Shared;
+        EGADCollection.Type newCollectionType = (InNewType == EBrowserCollectionType.UserCollection) ? EGADCollection.Type.User : EGADCollection.Type.Shared;
+        if (Module1.CopyCollection(Module1.GGameAssetDatabase, InCurrentCollectionName, currentCollectionType, InNewCollectionName, newCollectionType, bInMove)) {
             bCollectionListUpdateUIRequested = true;
             bCollectionListUpdateRequested = true;
             return true;
         }
-        string t = Utils.Localize("ContentBrowser_Warning_FailedCopyOrRenameCollection");
-        ContentBrowserCtrl.PlayWarning(t);
+        ContentBrowserCtrl.PlayWarning(Utils.Localize("ContentBrowser_Warning_FailedCopyOrRenameCollection"));
         return false;
     }
 
@@ -426,14 +416,14 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
     /// reason.
     /// </summary>
     public virtual List<string> UnmarshalAssetFullNames(string MarshaledAssets) {
-        string[] t = MarshaledAssets.Split(new char[] { '|', ',' }, StringSplitOptions.RemoveEmptyEntries);
-        List<string> names = new List<string>(t.Length / 2);
-        for (int i = 0; i < t.Length; ++i) {
+        string[] tokens = MarshaledAssets.Split(new char[] { '|', ',' }, StringSplitOptions.RemoveEmptyEntries);
+        List<string> names = new List<string>(tokens.Length / 2);
+        for (int i = 0; i < tokens.Length; ++i) {
             // The post-increment here and the loop's own ++i advance two tokens per pass, so each
             // pair is consumed once.
-            string name = t[i++];
-            string group = t[i];
-            names.Add(Utils.MakeFullName(name, group));
+            string assetType = tokens[i++];
+            string assetPath = tokens[i];
+            names.Add(Utils.MakeFullName(assetType, assetPath));
         }
         return names;
     }
@@ -445,7 +435,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
         // The database counts as read-only when both of these fields are zero. AddTagToAssets and
         // RemoveTagFromAssets test the same two fields and proceed only when at least one of them
         // is non-zero.
-        return ((byte)((*(int*)((nint)Module1.GGameAssetDatabase + 200) == 0 && *(int*)((nint)Module1.GGameAssetDatabase + 208) == 0) ? 1 : 0) != 0);
+        return *(int*)((nint)Module1.GGameAssetDatabase + 200) == 0 && *(int*)((nint)Module1.GGameAssetDatabase + 208) == 0;
     }
 
     public virtual bool IsAssetAnyOfBrowsableTypes(string AssetType, bool IsArchetype, ICollection<string> BrowsableTypeNames) {
@@ -476,15 +466,15 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
     /// Add a Tag to a collection of provided assets.
     /// </summary>
     public virtual unsafe bool AddTagToAssets(ICollection<AssetItem> InAssets, string TagToAdd) {
-        bool t = false;
-        FGameAssetDatabase* u;
+        bool bSucceeded = false;
+        FGameAssetDatabase* database = Module1.GGameAssetDatabase;
         // When the database is read-only, nothing is sent and the failure warning is shown.
-        if (*(int*)((nint)(u = Module1.GGameAssetDatabase) + 200) != 0 || *(int*)((nint)u + 208) != 0) {
+        if (*(int*)((nint)database + 200) != 0 || *(int*)((nint)database + 208) != 0) {
             List<string> fullNames = new List<string>();
             List<string> tagList = null;
-            foreach (var ass in InAssets) {
-                string name = ass.FullName;
-                Module1.QueryTagsForAsset(u, name, ETagQueryOptions.Type.AllTags, out tagList);
+            foreach (var asset in InAssets) {
+                string name = asset.FullName;
+                Module1.QueryTagsForAsset(database, name, ETagQueryOptions.Type.AllTags, out tagList);
                 // Only assets that lack the tag are passed on. If every asset already has it, an
                 // empty list is still submitted, and a false result from that call also shows the
                 // warning.
@@ -493,40 +483,40 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
                 }
             }
 
-            t = Module1.AddTagToAssets(u, fullNames, TagToAdd);
-            if (t) {
-                return t;
+            bSucceeded = Module1.AddTagToAssets(database, fullNames, TagToAdd);
+            if (bSucceeded) {
+                return bSucceeded;
             }
         }
         ContentBrowserCtrl.PlayWarning(Utils.Localize("ContentBrowser_Warning_FailedTagAsset"));
-        return t;
+        return bSucceeded;
     }
 
     /// <summary>
     /// Remove a Tag from a collection of provided assets.
     /// </summary>
     public virtual unsafe bool RemoveTagFromAssets(ICollection<AssetItem> InAssets, string TagToRemove) {
-        bool t = false;
-        FGameAssetDatabase* u;
-        if (*(int*)((nint)(u = Module1.GGameAssetDatabase) + 200) != 0 || *(int*)((nint)u + 208) != 0) {
+        bool bSucceeded = false;
+        FGameAssetDatabase* database = Module1.GGameAssetDatabase;
+        if (*(int*)((nint)database + 200) != 0 || *(int*)((nint)database + 208) != 0) {
             List<string> fullNames = new List<string>();
             List<string> tagList = null;
-            foreach (var ass in InAssets) {
-                string name = ass.FullName;
-                Module1.QueryTagsForAsset(u, name, ETagQueryOptions.Type.AllTags, out tagList);
+            foreach (var asset in InAssets) {
+                string name = asset.FullName;
+                Module1.QueryTagsForAsset(database, name, ETagQueryOptions.Type.AllTags, out tagList);
                 // Only assets that currently carry the tag are passed on for removal.
                 if (tagList.Contains(TagToRemove)) {
                     fullNames.Add(name);
                 }
             }
 
-            t = Module1.RemoveTagFromAssets(u, fullNames, TagToRemove);
-            if (t) {
-                return t;
+            bSucceeded = Module1.RemoveTagFromAssets(database, fullNames, TagToRemove);
+            if (bSucceeded) {
+                return bSucceeded;
             }
         }
         ContentBrowserCtrl.PlayWarning(Utils.Localize("ContentBrowser_Warning_FailedUntagAsset"));
-        return t;
+        return bSucceeded;
     }
 
     /// <summary>
@@ -610,7 +600,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
                 indexToMenuMap.Add(idx, item);
                 // Only top-level items go into OutMenuItems. Nested items exist only through their
                 // parent's Items collection.
-                int parentIndex = (int)command->ParentCmd;
+                int parentIndex = command->ParentCmd;
                 if (parentIndex == INDEX_NONE) {
                     OutMenuItems.Add(item);
                 } else {
@@ -696,7 +686,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
 
         // The tick count becomes the tag value, so each ghost tag written for an asset is
         // distinct. For example, the result has the form "[<ghost type name>]638000000000000000".
-        string t = '[' + GADDefs.SystemTagTypeNames[6]/*ESystemTagType::Ghost*/ + ']' + ticksField;
+        string t = '[' + GADDefs.SystemTagTypeNames[(int)ESystemTagType.Ghost] + ']' + ticksField;
         Module1.LocallyAddTagToAsset(Module1.GGameAssetDatabase, Asset.FullName, t, true);
     }
 
@@ -706,7 +696,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
     public virtual unsafe void LocallyRemoveUnverifiedTagFromAsset(AssetItem Asset) {
         string t;
         string tagValue = "";
-        t = '[' + GADDefs.SystemTagTypeNames[5]/*Unverified*/ + ']' + tagValue;
+        t = '[' + GADDefs.SystemTagTypeNames[(int)ESystemTagType.Unverified] + ']' + tagValue;
         Module1.LocallyRemoveTagFromAsset(Module1.GGameAssetDatabase, Asset.FullName, t);
     }
 
@@ -723,7 +713,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
                 return 1;
             }
         }
-        return (uint)0;
+        return 0;
     }
 
     public virtual Color GetAssetVisualBorderColorForObjectTypeName(string InObjectTypeName) {
@@ -787,7 +777,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
                         t = true;
                         break;
                     }
-                } else if (Module1.IsFullyLoaded(packagePtr) == (uint)0) {
+                } else if (Module1.IsFullyLoaded(packagePtr) == 0) {
                     t = true;
                     break;
                 }
@@ -856,19 +846,19 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
                 if (CollectionCommands.Rename == cmd) {
                     // Rename requires exactly one collection, plus either a private selection or
                     // admin rights.
-                    t = (((collectionsSelected == 1)) && (isSelectionPrivate || IsUserCollectionsAdmin()) ? true : false);
+                    t = collectionsSelected == 1 && (isSelectionPrivate || IsUserCollectionsAdmin());
                 }
 
                 if (CollectionCommands.CreateSharedCopy == cmd) {
-                    t = (collectionsSelected == 1 ? true : false);
+                    t = collectionsSelected == 1;
                 }
 
                 if (CollectionCommands.CreatePrivateCopy == cmd) {
-                    t = (collectionsSelected == 1 ? true : false);
+                    t = collectionsSelected == 1;
                 }
 
                 if (CollectionCommands.Destroy == cmd) {
-                    t = ((isSelectionPrivate || IsUserCollectionsAdmin()) ? true : false);
+                    t = isSelectionPrivate || IsUserCollectionsAdmin();
                 }
             }
         }
@@ -921,7 +911,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
         // The browser is brought up through the editor only when it has a native host. The search
         // box is focused in either case.
         if (t != null) {
-            Module1.ShowBrowser(Module1.GetBrowserManager(Module1.GUnrealEd), Module1.GetPaneId((WxBrowser*)t), (uint)1);
+            Module1.ShowBrowser(Module1.GetBrowserManager(Module1.GUnrealEd), Module1.GetPaneId((WxBrowser*)t), 1);
         }
         ContentBrowserCtrl.FilterPanel.GoToSearchBox();
     }
@@ -938,7 +928,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
         IntPtr t = InteropWindow.Handle;
         // Flags 6 are SWP_NOZORDER | SWP_NOMOVE, so only the size changes. The x and y arguments
         // are ignored and the window stays at (0, 0).
-        Module1.SetWindowPos((HWND__*)t.ToPointer(), (HWND__*)0, 0, 0, Width, Height, 6);
+        Module1.SetWindowPos((HWND__*)t.ToPointer(), null, 0, 0, Width, Height, 6);
     }
 
     /// <summary>
@@ -1024,8 +1014,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
         // Cache off dataset here so we aren't pulling it every frame
         CachedQueryData.op_MemberSelection().SelectedSharedCollectionNames = ContentBrowserCtrl.MySourcesPanel.GetSelectedCollectionNames(EBrowserCollectionType.SharedCollection).AsReadOnly();
         CachedQueryData.op_MemberSelection().SelectedPrivateCollectionNames = ContentBrowserCtrl.MySourcesPanel.GetSelectedCollectionNames(EBrowserCollectionType.UserCollection).AsReadOnly();
-        var ptrCachedQueryData = CachedQueryData;
-        ContentBrowserCtrl.MySourcesPanel.MakeSelectedPathNameAndOutermostFullNameList(ref ptrCachedQueryData.op_MemberSelection().SelectedPathNames, ref ptrCachedQueryData.op_MemberSelection().SelectedOutermostPackageNames, ref ptrCachedQueryData.op_MemberSelection().ExplicitlySelectedOutermostPackageNames);
+        ContentBrowserCtrl.MySourcesPanel.MakeSelectedPathNameAndOutermostFullNameList(ref CachedQueryData.op_MemberSelection().SelectedPathNames, ref CachedQueryData.op_MemberSelection().SelectedOutermostPackageNames, ref CachedQueryData.op_MemberSelection().ExplicitlySelectedOutermostPackageNames);
     }
 
     /// <summary>
@@ -1092,8 +1081,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
                 // updates.
                 bDoFullAssetViewUpdate = false;
                 ContentBrowserCtrl.RequestFilterRefresh(RefreshFlags.Default);
-                byte b = (byte)((((queryMode & QueryUpdateMode.QuickUpdate) == QueryUpdateMode.QuickUpdate)) ? 1 : 0);
-                ContentBrowserCtrl.OnAssetPopulationComplete(b != 0);
+                ContentBrowserCtrl.OnAssetPopulationComplete((queryMode & QueryUpdateMode.QuickUpdate) == QueryUpdateMode.QuickUpdate);
             } else {
                 // The non-loaded phase starts counting after the loaded objects. With 50 objects
                 // and an index of 100, progress is (50 + 100) * 100 / 200 = 75%.
@@ -1288,7 +1276,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
                     if (uObjectPtr == null) {
                         break;
                     }
-                    OnObjectModification(uObjectPtr, (AssetStatusUpdateFlags)(int)AssetUpdateFlags);
+                    OnObjectModification(uObjectPtr, (AssetStatusUpdateFlags)AssetUpdateFlags);
                 }
             }
             // The collected flags are cleared only after the UI-only path has used them.
@@ -1324,7 +1312,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
     protected bool IsCapableOfQuickUpdate() {
         // A quick update is possible only when both the current and the previous database results
         // exist.
-        return (CachedQueryAssetFullNameFNamesFromGAD.IsValid() && LastQueryAssetFullNameFNamesFromGAD.IsValid() ? 1 : 0) != 0;
+        return CachedQueryAssetFullNameFNamesFromGAD.IsValid() && LastQueryAssetFullNameFNamesFromGAD.IsValid();
     }
 
     protected void UpdatePackageSCCState(ObjectContainerNode PackageItem, ESourceControlState PackageSCCState) {
@@ -1521,7 +1509,7 @@ internal partial class MContentBrowserControl : IContentBrowserBackendInterface,
     /// <returns>true if the asset can be tagged</returns>
     public virtual bool IsAssetValidForTagging(String AssetFullName) {
         // Null and empty names are rejected, and any other string is accepted.
-        return (AssetFullName != null) && (AssetFullName.Length > 0) ? true : false;
+        return (AssetFullName != null) && (AssetFullName.Length > 0);
     }
 
     /**
